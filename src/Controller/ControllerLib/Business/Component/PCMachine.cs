@@ -7,6 +7,8 @@ using Opc.Ua.Reference.Client;
 
 namespace ControllerLib.Business.Component
 {
+    using Convert = System.Convert;
+
     public partial class PCMachine: CustomMachine
     {
         private void OpcuaGroupMiddleDischargeComplete_AsyncReadComplete(Opc.Ua.Reference.Client.Device.Item[] ItemValues, object requestHandle)

@@ -1,0 +1,4 @@
+namespace ControllerLib.Business.Enum
+{
+    public enum ScaleTypeEnum { None, RubberScale, CarbonScale }
+}

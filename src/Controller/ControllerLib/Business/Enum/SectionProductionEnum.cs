@@ -1,0 +1,4 @@
+namespace ControllerLib.Business.Enum
+{
+    public enum SectionProductionEnum { WaitingMeasuring, InMeasurement, Complete }
+}
