@@ -394,7 +394,7 @@ namespace ControllerLib.Business.Component
             {
                 WorkOrderModel mWorkOrder = listWorkOrders.Where(wps => wps.WorkOrderProductionEnum == WorkOrderProductionEnum.InProduction).FirstOrDefault();
 
-                if (mWorkOrder != null && mWorkOrder.ScaleFormulaModels != null && mWorkOrder.ScaleFormulaModels.Where(ft => (int)ft.ScaleType > 0).Count() > 0)
+                if (mWorkOrder != null && mWorkOrder.ScaleFormulaModels != null && mWorkOrder.ScaleFormulaModels.Where(ft => ft.ScaleType > ScaleTypeEnum.None).Count() > 0)
                 {
                     CurrentWorkOrder.WorkOrderNo = mWorkOrder.WorkOrderNo;
                     CurrentWorkOrder.LotNo = mWorkOrder.LotNo;
@@ -411,7 +411,7 @@ namespace ControllerLib.Business.Component
                     int iCurrentBatch = 0;
                     foreach (ScaleFormulaModel mScaleFormula in mWorkOrder.ScaleFormulaModels)
                     {
-                        if ((int)mScaleFormula.ScaleType != 0 && mScaleFormula.SectionFormulaModels != null)
+                        if (mScaleFormula.ScaleType != ScaleTypeEnum.None && mScaleFormula.SectionFormulaModels != null)
                         {
                             foreach (SectionFormulaModel mSectionFormula in mScaleFormula.SectionFormulaModels)
                             {
