@@ -408,7 +408,7 @@ namespace ControllerLib.Business.Component
 
 
                     List<FormulaDetailModel> mFormulas = new List<FormulaDetailModel>();
-                    int iCurrentBatch = 0;
+                    int iRubberScaleBatch = 0;
                     foreach (ScaleFormulaModel mScaleFormula in mWorkOrder.ScaleFormulaModels)
                     {
                         if (mScaleFormula.ScaleType != ScaleTypeEnum.None && mScaleFormula.SectionFormulaModels != null)
@@ -437,7 +437,7 @@ namespace ControllerLib.Business.Component
 
                         if (mScaleFormula.ScaleType == ScaleTypeEnum.RubberScale)
                         {
-                            iCurrentBatch = mScaleFormula.CurrentBatch;
+                            iRubberScaleBatch = mScaleFormula.CurrentBatch;
                         }
                     }
 
@@ -445,7 +445,7 @@ namespace ControllerLib.Business.Component
 
                     if (mWorkOrder.ScaleFormulaModels.Where(ft => ft.ScaleType == ScaleTypeEnum.RubberScale).Count() > 0)
                     {
-                        if (iCurrentBatch < mWorkOrder.CurrentBatch)
+                        if (iRubberScaleBatch < mWorkOrder.CurrentBatch)
                         {
                             OnWorkOrderBatchChange(mWorkOrder.WorkOrderNo, mWorkOrder.CurrentBatch, true);
                         }
